@@ -1,0 +1,6 @@
+namespace ClientSDK.Licensing;
+
+public interface IInstallIdentityStore
+{
+    Task<Guid> GetOrCreateInstallIdAsync(CancellationToken cancellationToken = default);
+}
