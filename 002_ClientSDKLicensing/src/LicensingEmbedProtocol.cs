@@ -1,6 +1,6 @@
 using System;
 using System.Text.Json;
-using Models;
+using ClientSDK.Licensing.Models;
 
 namespace ClientSDK.Licensing
 {

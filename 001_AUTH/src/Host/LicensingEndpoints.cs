@@ -419,7 +419,7 @@ internal static class LicensingEndpoints
     /// The HTTP status comes from the exception, so the service picks 4xx or other codes; the
     /// message is returned to the client.
     /// </summary>
-    private static IResult LicensingError<T>(LicensingException ex) =>
+    internal static IResult LicensingError<T>(LicensingException ex) =>
         Microsoft.AspNetCore.Http.Results.Json(
             new Response<T>
             {
@@ -428,7 +428,7 @@ internal static class LicensingEndpoints
             },
             statusCode: ex.StatusCode);
 
-    private static IResult Unauthorized<T>() =>
+    internal static IResult Unauthorized<T>() =>
         Microsoft.AspNetCore.Http.Results.Json(
             new Response<T>
             {
