@@ -58,9 +58,12 @@ public sealed class ServiceFixture : IAsyncLifetime
         return services;
     }
 
+    /// <summary>A user with one subscription, logged in. Every test attaches from 127.0.0.1, so each
+    /// starts here with that address's attach bucket empty.</summary>
     public async Task<Account> NewAccount(int hubLicenses = 1, int deviceLicenses = 5, DateTime? licenseEnd = null)
     {
         var db = AuthProgram.DBAccess;
+        db.Execute("DELETE FROM licensing_attach_rate_limits");
         var email = $"{Guid.NewGuid():N}@example.com";
         var userId = db.Scalar<Guid>(
             "INSERT INTO users (email, password_hash) VALUES (@email, crypt(@password, gen_salt('bf', 4))) RETURNING id",
@@ -80,10 +83,6 @@ public sealed class ServiceFixture : IAsyncLifetime
 
     public static void Suspend(Account account) => AuthProgram.DBAccess.Execute(
         "UPDATE subscriptions SET suspension_status = 1 WHERE id = @id", ("id", account.IdSubscription));
-
-    /// <summary>Every test attaches from 127.0.0.1: each starts with that address's bucket empty.</summary>
-    public static void ClearAttachRateLimit() => AuthProgram.DBAccess.Execute(
-        "DELETE FROM licensing_attach_rate_limits");
 
     public static MachineFingerprintDto Hub(string name) =>
         MachineFingerprintBuilder.ForHub("linux", "install-" + name, "host-" + name, "debian 12");
