@@ -6,7 +6,7 @@ namespace Security.Tests;
 public class StartTests
 {
     [Fact]
-    public void Start_without_master_secret_stops_before_the_database_naming_the_variable()
+    public async Task Start_without_master_secret_stops_before_the_database_naming_the_variable()
     {
         var start = new ProcessStartInfo("dotnet", [typeof(AuthProgram).Assembly.Location])
         {
@@ -17,13 +17,13 @@ public class StartTests
         start.Environment["DBMS_CONNECTION"] = "Host=127.0.0.1;Database=none";
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEnd();
-        Assert.True(process.WaitForExit(30_000));
+        var error = await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync(new CancellationTokenSource(30_000).Token);
 
         Assert.Equal(1, process.ExitCode);
         Assert.Contains("AUTH_MASTER_SECRET", error);
-        Assert.Contains("[AUTH] Startup", output.Result);
-        Assert.DoesNotContain("Opening PostgreSQL", output.Result);
+        Assert.Contains("[AUTH] Startup", await output);
+        Assert.DoesNotContain("Opening PostgreSQL", await output);
     }
 }
 
