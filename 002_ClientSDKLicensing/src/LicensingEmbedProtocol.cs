@@ -16,11 +16,11 @@ namespace ClientSDK.Licensing
         public static bool TryParseBoundMessage(object? data, out BindLicenseResponse? response)
         {
             response = null;
-            // Only an already parsed JsonElement is accepted; a raw JSON string or any other
-            // object returns false.
-            if (data is not JsonElement json) return false;
-            if (!json.TryGetProperty("source", out var source) || source.GetString() != MessageSource) return false;
-            if (!json.TryGetProperty("type", out var type) || type.GetString() != MessageTypeBound) return false;
+            // Only an already parsed JsonElement holding an object is accepted; a raw JSON string,
+            // any other element or object, and a source or type that is not a string return false.
+            if (data is not JsonElement { ValueKind: JsonValueKind.Object } json) return false;
+            if (!json.TryGetProperty("source", out var source) || source.ValueKind != JsonValueKind.String || source.GetString() != MessageSource) return false;
+            if (!json.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String || type.GetString() != MessageTypeBound) return false;
             if (!json.TryGetProperty("payload", out var payload)) return false;
 
             try

@@ -101,5 +101,7 @@ public class SdkTests(ServiceFixture service)
         Assert.False(Parse(new { source = "elsewhere", type = "bound", payload = bind }, out _));
         Assert.False(Parse(new { source = LicensingEmbedProtocol.MessageSource, type = "closed", payload = bind }, out _));
         Assert.False(Parse(new { source = LicensingEmbedProtocol.MessageSource, type = "bound" }, out _));
+        Assert.False(Parse("a plain string message", out _));
+        Assert.False(Parse(new { source = 7, type = "bound", payload = bind }, out _));
     }
 }
