@@ -61,9 +61,9 @@ public static class LicensingService
         int tableRows;
         int hubSlotRows;
         LicenseAssertionDto assertion;
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(request.IdSubscription);
+            db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
 
             // Re-checks for an existing binding after the advisory lock is held. The check before
             // the transaction can race with a concurrent bind of the same hub, and this one is the
@@ -226,9 +226,9 @@ public static class LicensingService
     {
         var db = AuthProgram.DBAccess;
         EnsureUserAccess(db, userId, request.IdSubscription);
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(request.IdSubscription);
+            db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
             ReleaseBindingCore(db, userId, request);
             tx.Commit();
         }
@@ -257,9 +257,9 @@ public static class LicensingService
         var grantExpiresAt = ResolveGrantExpiry(subscription);
         var hubBindingId = Guid.NewGuid();
 
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(request.IdSubscription);
+            db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
 
             // The old hub is released inside the same transaction and lock as the new bind. If the
             // new bind fails on already_bound or quota, the release rolls back with it. Releasing
@@ -492,9 +492,9 @@ public static class LicensingService
         var machineSignature = PasswordGenerator.GenerateRandomPassword(64);
 
         Guid endpointId;
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(subscriptionId);
+            db.AcquireSubscriptionAdvisoryLock(subscriptionId);
 
             // Looks up the machine across all subscriptions, because one derived machine id may be
             // active on only one subscription. The id is derived per subscription, so a match
@@ -686,9 +686,9 @@ public static class LicensingService
         var attachToken = GenerateOpaqueSecret("LAT");
         var grantExpiresAt = ResolveGrantExpiry(subscription);
 
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(request.IdSubscription);
+            db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
             db.ClientAttachGrant.RevokeActiveSubscriptionGrantByHubBinding(binding.Id);
             db.ClientAttachGrant.Add(
                 binding.Id,
@@ -731,9 +731,9 @@ public static class LicensingService
         var grantExpiresAt = ResolveGrantExpiry(subscription);
         Guid grantId;
 
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(request.IdSubscription);
+            db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
             grantId = db.ClientAttachGrant.Add(
                 binding.Id,
                 request.IdSubscription,
@@ -867,9 +867,9 @@ public static class LicensingService
         int tableRows;
         int hubSlotRows;
         LicenseAssertionDto assertion;
-        using (var tx = ((PostgreSQL)db).BeginTransaction())
+        using (var tx = db.BeginTransaction())
         {
-            ((PostgreSQL)db).AcquireSubscriptionAdvisoryLock(subscription.Id);
+            db.AcquireSubscriptionAdvisoryLock(subscription.Id);
 
             // The credential update only succeeds on a binding that is still active. A binding
             // released between the lookup outside the lock and this point is reported as not
