@@ -58,9 +58,6 @@ public static class LicensingService
         var grantExpiresAt = ResolveGrantExpiry(subscription);
         var hubBindingId = Guid.NewGuid();
 
-        int tableRows;
-        int hubSlotRows;
-        LicenseAssertionDto assertion;
         using (var tx = db.BeginTransaction())
         {
             db.AcquireSubscriptionAdvisoryLock(request.IdSubscription);
@@ -123,9 +120,9 @@ public static class LicensingService
 
         // Counts and the assertion are read after commit, so they include the binding just
         // created.
-        tableRows = db.Endpoint.CountActiveClientsBySubscription(request.IdSubscription);
-        hubSlotRows = db.HubBinding.CountActiveBySubscription(request.IdSubscription);
-        assertion = BuildLicenseAssertion(subscription);
+        var attachedClientCount = db.Endpoint.CountActiveClientsBySubscription(request.IdSubscription);
+        var activeHubCount = db.HubBinding.CountActiveBySubscription(request.IdSubscription);
+        var assertion = BuildLicenseAssertion(subscription);
 
         return new BindLicenseResponse
         {
@@ -137,9 +134,9 @@ public static class LicensingService
             HubCredential = hubCredential,
             LicenseAssertion = assertion,
             DeviceLicenses = subscription.SubscriptionLicense.DeviceLicenses,
-            AttachedClientCount = tableRows,
+            AttachedClientCount = attachedClientCount,
             HubLicenses = effectiveHubLicenses,
-            ActiveHubCount = hubSlotRows
+            ActiveHubCount = activeHubCount
         };
     }
 
@@ -327,8 +324,8 @@ public static class LicensingService
             tx.Commit();
         }
 
-        var tableRows = db.Endpoint.CountActiveClientsBySubscription(request.IdSubscription);
-        var hubSlotRows = db.HubBinding.CountActiveBySubscription(request.IdSubscription);
+        var attachedClientCount = db.Endpoint.CountActiveClientsBySubscription(request.IdSubscription);
+        var activeHubCount = db.HubBinding.CountActiveBySubscription(request.IdSubscription);
         var assertion = BuildLicenseAssertion(subscription);
 
         return new BindLicenseResponse
@@ -341,9 +338,9 @@ public static class LicensingService
             HubCredential = hubCredential,
             LicenseAssertion = assertion,
             DeviceLicenses = subscription.SubscriptionLicense.DeviceLicenses,
-            AttachedClientCount = tableRows,
+            AttachedClientCount = attachedClientCount,
             HubLicenses = effectiveHubLicenses,
-            ActiveHubCount = hubSlotRows
+            ActiveHubCount = activeHubCount
         };
     }
 
@@ -864,9 +861,6 @@ public static class LicensingService
         var attachToken = GenerateOpaqueSecret("LAT");
         var grantExpiresAt = ResolveGrantExpiry(subscription);
 
-        int tableRows;
-        int hubSlotRows;
-        LicenseAssertionDto assertion;
         using (var tx = db.BeginTransaction())
         {
             db.AcquireSubscriptionAdvisoryLock(subscription.Id);
@@ -907,9 +901,9 @@ public static class LicensingService
             tx.Commit();
         }
 
-        tableRows = db.Endpoint.CountActiveClientsBySubscription(subscription.Id);
-        hubSlotRows = db.HubBinding.CountActiveBySubscription(subscription.Id);
-        assertion = BuildLicenseAssertion(subscription);
+        var attachedClientCount = db.Endpoint.CountActiveClientsBySubscription(subscription.Id);
+        var activeHubCount = db.HubBinding.CountActiveBySubscription(subscription.Id);
+        var assertion = BuildLicenseAssertion(subscription);
 
         return new BindLicenseResponse
         {
@@ -921,9 +915,9 @@ public static class LicensingService
             HubCredential = hubCredential,
             LicenseAssertion = assertion,
             DeviceLicenses = subscription.SubscriptionLicense.DeviceLicenses,
-            AttachedClientCount = tableRows,
+            AttachedClientCount = attachedClientCount,
             HubLicenses = EffectiveHubLicenses(subscription),
-            ActiveHubCount = hubSlotRows
+            ActiveHubCount = activeHubCount
         };
     }
 
@@ -957,14 +951,12 @@ public static class LicensingService
         else if (remainingHubSlots <= 0 && !hubOnSubscription)
             denialReason = HubQuotaFullDenial;
 
-        var identity = subscription.SubscriptionLicense;
-
         return new LicenseEntitlementResponse
         {
             IdSubscription = subscription.Id,
             SubscriptionCode = subscription.SubscriptionCode,
             ProductType = subscription.ProductType,
-            DeviceLicenses = identity.DeviceLicenses,
+            DeviceLicenses = subscription.SubscriptionLicense.DeviceLicenses,
             AttachedClientCount = db.Endpoint.CountActiveClientsBySubscription(subscription.Id),
             HubLicenses = effectiveHubLicenses,
             ActiveHubCount = activeHubCount,
@@ -1006,14 +998,13 @@ public static class LicensingService
 
     private static LicenseAssertionDto BuildLicenseAssertion(Subscription subscription)
     {
-        var identity = SubscriptionResponse.FromEntity(subscription).SubscriptionLicense;
         var assertion = new LicenseAssertionDto
         {
             IdSubscription = subscription.Id,
             ProductType = subscription.ProductType,
             ValidFrom = subscription.SubscriptionLicense.StartDate,
             ValidUntil = subscription.SubscriptionLicense.EndDate ?? subscription.EndDate,
-            Entitlements = identity
+            Entitlements = SubscriptionResponse.FromEntity(subscription).SubscriptionLicense
         };
         // The signature is computed over the payload before it is assigned, so the signing
         // serializer must leave Signature out, or verification could not reproduce it.
@@ -1067,10 +1058,10 @@ public static class LicensingService
             return false;
         if (subscription.EndDate.HasValue && subscription.EndDate.Value < now)
             return false;
-        var identity = subscription.SubscriptionLicense;
-        if (identity.StartDate != default && identity.StartDate > now)
+        var license = subscription.SubscriptionLicense;
+        if (license.StartDate != default && license.StartDate > now)
             return false;
-        if (identity.EndDate.HasValue && identity.EndDate.Value < now)
+        if (license.EndDate.HasValue && license.EndDate.Value < now)
             return false;
         return true;
     }

@@ -320,8 +320,8 @@ internal static class LicensingEndpoints
     /// </summary>
     private static MachineFingerprintDto? TryParseHubFingerprintFromQuery(HttpContext httpContext)
     {
-        var hh = httpContext.Request.Query["hostnameHash"].FirstOrDefault();
-        if (string.IsNullOrWhiteSpace(hh))
+        var hostnameHash = httpContext.Request.Query["hostnameHash"].FirstOrDefault();
+        if (string.IsNullOrWhiteSpace(hostnameHash))
         {
             return null;
         }
@@ -338,7 +338,7 @@ internal static class LicensingEndpoints
             SchemaVersion = 1,
             Platform = httpContext.Request.Query["platform"].FirstOrDefault() ?? "linux",
             ProductInstanceId = installId,
-            HostnameHash = hh.Trim().ToLowerInvariant(),
+            HostnameHash = hostnameHash.Trim().ToLowerInvariant(),
             OsVersion = httpContext.Request.Query["osVersion"].FirstOrDefault() ?? string.Empty,
             Kind = "hub"
         };
