@@ -1058,10 +1058,10 @@ public static class LicensingService
             return false;
         if (subscription.EndDate.HasValue && subscription.EndDate.Value < now)
             return false;
-        var license = subscription.SubscriptionLicense;
-        if (license.StartDate != default && license.StartDate > now)
+        var identity = subscription.SubscriptionLicense;
+        if (identity.StartDate != default && identity.StartDate > now)
             return false;
-        if (license.EndDate.HasValue && license.EndDate.Value < now)
+        if (identity.EndDate.HasValue && identity.EndDate.Value < now)
             return false;
         return true;
     }
